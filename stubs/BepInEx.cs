@@ -1,5 +1,5 @@
-// Stand-in for BepInEx 5 (BepInEx.dll): plug-in attributes and base class, an in-memory configuration, console
-// logging, and the chainloader that starts plug-ins the way the host does: in dependency order, each on a
+// Stand-in for BepInEx 5 (BepInEx.dll): plug-in attributes and base class, a configuration kept in memory under its
+// file's path (so a restart in the same process reads what was set), console logging, and the chainloader that starts plug-ins the way the host does: in dependency order, each on a
 // GameObject of its own, with its PluginInfo filled in.
 using System;
 using System.Collections.Generic;
@@ -29,11 +29,18 @@ namespace BepInEx
 
     public class PluginInfo { public BepInPlugin Metadata; public BaseUnityPlugin Instance; }
 
+    public static class Paths { public static string ConfigPath = "BepInEx/config"; }
+
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public ConfigFile Config { get; } = new ConfigFile();
+        public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-        protected BaseUnityPlugin() { Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name); }
+        protected BaseUnityPlugin()
+        {
+            var metadata = GetType().GetCustomAttribute<BepInPlugin>();
+            Config = new ConfigFile(Paths.ConfigPath + "/" + metadata.GUID + ".cfg");
+            Logger = new ManualLogSource(metadata.Name);
+        }
     }
 }
 
@@ -60,15 +67,20 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Configuration
 {
-    /// <summary>Settings kept in memory; no file is read or written.</summary>
+    /// <summary>Each value set is saved under the file's path in memory, where the next Bind of that file finds it.</summary>
     public class ConfigFile
     {
+        static readonly Dictionary<string, Dictionary<string, object>> files = new Dictionary<string, Dictionary<string, object>>();
+        readonly Dictionary<string, object> saved;
         readonly Dictionary<string, ConfigEntryBase> entries = new Dictionary<string, ConfigEntryBase>();
+        public ConfigFile(string configPath) { if (!files.TryGetValue(configPath, out saved)) files[configPath] = saved = new Dictionary<string, object>(); }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (entries.TryGetValue(section + "\n" + key, out var old)) return (ConfigEntry<T>)old;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
-            entries[section + "\n" + key] = entry;
+            var id = section + "\n" + key;
+            if (entries.TryGetValue(id, out var old)) return (ConfigEntry<T>)old;
+            var entry = new ConfigEntry<T>(section, key, saved.TryGetValue(id, out var value) ? (T)value : defaultValue, description);
+            entry.SettingChanged += (_, __) => saved[id] = entry.Value;
+            entries[id] = entry;
             return entry;
         }
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
