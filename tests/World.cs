@@ -1,4 +1,5 @@
-// A fresh host for each test: earlier patches removed, the frame loop and plug-in list emptied, the log captured.
+// A fresh host for each test: earlier patches removed, the frame loop and plug-in list emptied, the log captured,
+// and a configuration folder of its own unless the game is restarted.
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
@@ -16,8 +17,13 @@ public sealed class World
     public Inventory Bag => Player.GetInventory();
     public string Log => log.ToString();
 
-    public World(params Type[] plugins)
+    public World(params Type[] plugins) : this(true, plugins) { }
+    /// <summary>Starts the game again with every plug-in, reading the settings that the last start saved.</summary>
+    public static World Restart() => new World(false);
+
+    World(bool newConfig, params Type[] plugins)
     {
+        if (newConfig) BepInEx.Paths.ConfigPath = Guid.NewGuid().ToString();
         new Harmony("tests").UnpatchAll();
         Engine.Reset();
         Chainloader.PluginInfos.Clear();
