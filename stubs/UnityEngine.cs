@@ -38,7 +38,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject(string name) { this.name = name; transform = new Transform { gameObject = this }; }
         public void SetActive(bool value) => active = value;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         /// <summary>Awake runs at once on an active object; Update and LateUpdate run from the next frame.</summary>
@@ -141,7 +140,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
     }
 
-    public enum KeyCode { None = 0, Tab = 9, E = 101, I = 105, Y = 121 }
+    public enum KeyCode { None = 0, I = 105, Y = 121 }
 
     /// <summary>The key state: a key pressed by the host is down during the next frame.</summary>
     public static class Input
