@@ -51,17 +51,18 @@ namespace Backpacks
             harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "DropItem"), prefix: new HarmonyMethod(typeof(Backpacks), nameof(KeepOutOfChest)));
         }
 
-        public static bool validateBackpack(ItemDrop.ItemData item) => item != null && item.Data().Get<ItemContainer>("") != null;
+        public static bool validateBackpack(ItemDrop.ItemData item) => item != null && ContainerOf(item) != null;
+        internal static ItemContainer ContainerOf(ItemDrop.ItemData item) => item.Data().Get<ItemContainer>("");
 
         static void AddContents(ItemDrop.ItemData __instance, ref float __result)
         {
-            var pack = __instance.Data().Get<ItemContainer>("");
+            var pack = ContainerOf(__instance);
             if (pack != null) __result += pack.Inventory.GetAllItems().Sum(i => i.GetWeight()) * pack.WeightFactor();
         }
 
         static void AddPressOpenFooter(ItemDrop.ItemData __0, ref string __result)
         {
-            var footer = __0.Data().Get<ItemContainer>("")?.GetPressOpenText();
+            var footer = ContainerOf(__0)?.GetPressOpenText();
             if (footer != null) __result += "\n" + footer;
         }
 
@@ -70,7 +71,7 @@ namespace Backpacks
         static bool KeepOutOfChest(InventoryGrid __instance, ItemDrop.ItemData __1, ref bool __result)
         {
             var gui = InventoryGui.instance;
-            var pack = __1.Data().Get<ItemContainer>("");
+            var pack = ContainerOf(__1);
             if (pack == null || !gui || __instance != gui.m_containerGrid || !gui.CurrentContainer || pack.CanBePutInContainer()) return true;
             __result = false;
             return false;
@@ -93,7 +94,7 @@ namespace Backpacks
             var player = Player.m_localPlayer;
             return player ? player.GetInventory().GetAllItems().FirstOrDefault(i => Backpacks.validateBackpack(i) && player.IsItemEquiped(i)) : null;
         }
-        public static Inventory GetEquippedBackpackInventory() => GetEquippedBackpack()?.Data().Get<ItemContainer>("").Inventory;
+        public static Inventory GetEquippedBackpackInventory() => GetEquippedBackpack() is ItemDrop.ItemData pack ? Backpacks.ContainerOf(pack).Inventory : null;
     }
 
     public class ItemContainer : BackpacksItemData
@@ -121,7 +122,7 @@ namespace Backpacks
             /// <summary>Shows the pack's inventory in the container panel, in place of any open container.</summary>
             public static void Open(InventoryGui gui, ItemDrop.ItemData item)
             {
-                var pack = item.Data().Get<ItemContainer>("");
+                var pack = Backpacks.ContainerOf(item);
                 if (pack == null) return;
                 gui.CloseContainer();
                 OpenContainer = pack;

@@ -33,12 +33,10 @@ public sealed class World
 
     public ItemDrop.ItemData Give(ItemDrop.ItemData item) { Assert.True(Bag.AddItem(item)); return item; }
     public void Press(KeyCode key) { Input.Press(key); Engine.RunFrame(); }
-    public T Config<T>(string guid, string section, string key, T value)
+    public void Config<T>(string guid, string section, string key, T value)
     {
         Assert.True(Chainloader.PluginInfos[guid].Instance.Config.TryGetEntry<T>(section, key, out var entry));
-        var old = entry.Value;
         entry.Value = value;
-        return old;
     }
     /// <summary>Clicks a cell of a grid as the player does, in a frame of its own.</summary>
     public void Click(InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod = InventoryGrid.Modifier.Select)
