@@ -3,7 +3,6 @@
 // inventory, shown through a proxy container. Every frame it updates the container tabs, opens or closes the worn
 // pack on its open key and quick-drops it on its drop key in outward mode. It asks CheckForInception before an item
 // enters one of its bags and updates a pack's status effects when the pack is equipped.
-using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using AdventureBackpacks.API;
@@ -51,9 +50,8 @@ namespace AdventureBackpacks
             ContainerTabs.Update(gui, player);
             if (!ContainerTabs._cachedExternalContainer && ConfigRegistry.HotKeyOpen.Value.IsDown() && !InventoryGuiPatches.CheckForTextInput())
             {
-                var pack = player.WornBackpack();
                 if (InventoryGuiPatches.BackpackIsOpen) gui.CloseContainer();
-                else if (pack != null) OpenBag(gui, pack);
+                else if (player.WornBackpack() is ItemDrop.ItemData pack) OpenBag(gui, pack);
             }
             if (ConfigRegistry.OutwardMode.Value && ConfigRegistry.HotKeyDrop.Value.IsDown()) player.QuickDropBackpack();
         }
