@@ -177,7 +177,9 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Legs: Put(ref m_legItem, item); break;
             case ItemDrop.ItemData.ItemType.Shoulder: Put(ref m_shoulderItem, item); break;
             case ItemDrop.ItemData.ItemType.Utility: Put(ref m_utilityItem, item); break;
-            case ItemDrop.ItemData.ItemType.Shield: Put(ref m_leftItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shield:
+            case ItemDrop.ItemData.ItemType.Bow:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: Put(ref m_leftItem, item); break;
             case ItemDrop.ItemData.ItemType.Misc: return false;
             default: Put(ref m_rightItem, item); break;
         }

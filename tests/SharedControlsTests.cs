@@ -100,6 +100,11 @@ public class SharedControlsTests
         Assert.True(world.Bag.ContainsItem(stone));
         world.Gui.OnRightClickItem(world.Gui.m_playerGrid, helmet, helmet.m_gridPos);
         Assert.True(world.Player.IsItemEquiped(helmet) && world.Bag.ContainsItem(helmet));
+        var shield = world.Give(Host.Item("$item_shield_wood", ItemDrop.ItemData.ItemType.Shield));
+        var bow = world.Give(Host.Item("$item_bow", ItemDrop.ItemData.ItemType.Bow));
+        world.Player.EquipItem(shield);
+        world.Gui.OnRightClickItem(world.Gui.m_playerGrid, bow, bow.m_gridPos);
+        Assert.True(PackBag.ContainsItem(bow) && world.Player.IsItemEquiped(shield));
         Setting("Enable Quick Right Click Item Transfer", false);
         world.Gui.OnRightClickItem(world.Gui.m_playerGrid, stone, stone.m_gridPos);
         Assert.True(world.Bag.ContainsItem(stone));

@@ -352,8 +352,8 @@ internal sealed class BriderexSharedActions
     if (!item.IsEquipable() || item.m_shared == null) return false;
     FieldInfo target = item.m_shared.m_itemType.ToString() switch {
       "Helmet" => helmet, "Chest" => body, "Legs" => legs, "Shoulder" => shoulder,
-      "Utility" => utility, "Shield" => left,
-      "OneHandedWeapon" or "TwoHandedWeapon" or "Bow" or "Tool" or "TwoHandedWeaponLeft" => right,
+      "Utility" => utility, "Shield" or "Bow" or "TwoHandedWeaponLeft" => left,
+      "OneHandedWeapon" or "TwoHandedWeapon" or "Tool" => right,
       _ => null
     };
     return target != null && target.GetValue(p) == null;
