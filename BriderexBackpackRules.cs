@@ -39,8 +39,8 @@ readonly Type smoothType,smoothCustom;readonly FieldInfo smoothInventory,worldIn
  static MethodInfo M(Type t,string n,params Type[]p){MethodInfo m=AccessTools.Method(t,n,p);if(m==null)throw new MissingMethodException(t.FullName,n);return m;}
  static FieldInfo F(Type t,string n){FieldInfo f=AccessTools.Field(t,n);if(f==null)throw new MissingFieldException(t.FullName,n);return f;}
 /// <summary>
-/// Harmony runs a higher priority earlier, so the 1000 guards run before the 800 add and move
-/// prefixes on the same target.
+/// Harmony runs a higher priority earlier, so the 1000 guards run before the Priority.First add and
+/// move prefixes on the same target.
 /// </summary>
 static HarmonyMethod H(string n,int p){return new HarmonyMethod(AccessTools.Method(typeof(BriderexBackpackRules),n)){priority=p};}
 /// <summary>
@@ -85,29 +85,29 @@ h=new Harmony("briderex.backpackbalance.localtest.rules");self=this;
 // Any failure from here to the end of the sync setup removes every patch made so far, clears self
 // and rethrows, so the core rules are applied either completely or not at all.
 try{h.Patch(M(a.GetType("AdventureBackpacks.Assets.Backpacks",true),"CheckForInception",typeof(Inventory),typeof(ItemDrop.ItemData)),H("GuardAdventureInception",1000));
-h.Patch(M(smoothType,"WeightFactor"),postfix:H("Weight",0));
-h.Patch(M(smoothType,"CanBePutInContainer"),postfix:H("SmoothChest",0));
-h.Patch(AccessTools.Constructor(smoothType,Type.EmptyTypes),postfix:H("MarkSmooth",0));
-h.Patch(M(d,"GetInventory"),postfix:H("MarkAdventure",0));h.Patch(M(d,"SetInventory",typeof(Inventory)),postfix:H("TrackAdventure",0));
-h.Patch(M(typeof(Container),"Awake"),postfix:H("MarkWorld",0));h.Patch(M(typeof(Container),"GetInventory"),postfix:H("MarkWorldGet",0));
-h.Patch(M(typeof(Player),"GetEquipmentMovementModifier"),postfix:H("Movement",0));
-h.Patch(M(typeof(Player),"AppendEquipmentModifierTooltips",typeof(ItemDrop.ItemData),typeof(System.Text.StringBuilder)),postfix:H("Tooltip",0));
+h.Patch(M(smoothType,"WeightFactor"),postfix:H("Weight",Priority.Last));
+h.Patch(M(smoothType,"CanBePutInContainer"),postfix:H("SmoothChest",Priority.Last));
+h.Patch(AccessTools.Constructor(smoothType,Type.EmptyTypes),postfix:H("MarkSmooth",Priority.Last));
+h.Patch(M(d,"GetInventory"),postfix:H("MarkAdventure",Priority.Last));h.Patch(M(d,"SetInventory",typeof(Inventory)),postfix:H("TrackAdventure",Priority.Last));
+h.Patch(M(typeof(Container),"Awake"),postfix:H("MarkWorld",Priority.Last));h.Patch(M(typeof(Container),"GetInventory"),postfix:H("MarkWorldGet",Priority.Last));
+h.Patch(M(typeof(Player),"GetEquipmentMovementModifier"),postfix:H("Movement",Priority.Last));
+h.Patch(M(typeof(Player),"AppendEquipmentModifierTooltips",typeof(ItemDrop.ItemData),typeof(System.Text.StringBuilder)),postfix:H("Tooltip",Priority.Last));
 // GuardSelected opens a manual-move scope through its __state, and the finalizer closes it even
 // when the original method throws. This keeps manualMoveDepth balanced.
-h.Patch(M(typeof(InventoryGui),"OnSelectedItem",typeof(InventoryGrid),typeof(ItemDrop.ItemData),typeof(Vector2i),typeof(InventoryGrid.Modifier)),prefix:H("GuardSelected",1000),finalizer:H("EndManualMove",0));
+h.Patch(M(typeof(InventoryGui),"OnSelectedItem",typeof(InventoryGrid),typeof(ItemDrop.ItemData),typeof(Vector2i),typeof(InventoryGrid.Modifier)),prefix:H("GuardSelected",1000),finalizer:H("EndManualMove",Priority.Last));
 h.Patch(M(typeof(InventoryGrid),"DropItem",typeof(Inventory),typeof(ItemDrop.ItemData),typeof(int),typeof(Vector2i)),prefix:H("GuardGridDrop",1000));
-h.Patch(M(typeof(InventoryGui),"OnRightClickItem",typeof(InventoryGrid),typeof(ItemDrop.ItemData),typeof(Vector2i)),prefix:H("BeginManualMove",800),finalizer:H("EndManualMove",0));
+h.Patch(M(typeof(InventoryGui),"OnRightClickItem",typeof(InventoryGrid),typeof(ItemDrop.ItemData),typeof(Vector2i)),prefix:H("BeginManualMove",Priority.First),finalizer:H("EndManualMove",Priority.Last));
 // Overloads are matched by where the item parameter sits. AddItem and CanAddItem with the item
 // first get AllowFirst and with it second get AllowSecond. MoveItemToThis gets AllowSecond when it
 // returns bool and AllowMove when it returns void. Load overloads that take a ZPackage are wrapped
 // in a load scope.
 foreach(MethodInfo m in AccessTools.GetDeclaredMethods(typeof(Inventory))){ParameterInfo[] pp=m.GetParameters();
-if(m.Name=="Load"&&pp.Length>0&&pp[0].ParameterType==typeof(ZPackage))h.Patch(m,prefix:H("BeginLoad",800),finalizer:H("EndLoad",0));
+if(m.Name=="Load"&&pp.Length>0&&pp[0].ParameterType==typeof(ZPackage))h.Patch(m,prefix:H("BeginLoad",Priority.First),finalizer:H("EndLoad",Priority.Last));
 else{if(m.ReturnType==typeof(bool)&&(m.Name=="AddItem"||m.Name=="CanAddItem")&&pp.Length>0&&pp[0].ParameterType==typeof(ItemDrop.ItemData))
-h.Patch(m,prefix:H("AllowFirst",800));else if(m.ReturnType==typeof(bool)&&(m.Name=="AddItem"||m.Name=="CanAddItem")&&pp.Length>1&&pp[1].ParameterType==typeof(ItemDrop.ItemData))
-h.Patch(m,prefix:H("AllowSecond",800));
+h.Patch(m,prefix:H("AllowFirst",Priority.First));else if(m.ReturnType==typeof(bool)&&(m.Name=="AddItem"||m.Name=="CanAddItem")&&pp.Length>1&&pp[1].ParameterType==typeof(ItemDrop.ItemData))
+h.Patch(m,prefix:H("AllowSecond",Priority.First));
 if(m.Name=="MoveItemToThis"&&pp.Length>1&&pp[0].ParameterType==typeof(Inventory)&&pp[1].ParameterType==typeof(ItemDrop.ItemData)){
-if(m.ReturnType==typeof(bool))h.Patch(m,prefix:H("AllowSecond",800));else if(m.ReturnType==typeof(void))h.Patch(m,prefix:H("AllowMove",800));}}}
+if(m.ReturnType==typeof(bool))h.Patch(m,prefix:H("AllowSecond",Priority.First));else if(m.ReturnType==typeof(void))h.Patch(m,prefix:H("AllowMove",Priority.First));}}}
 // Only baseline and allowChest are synced here, and the version has to match exactly. IsLocked
 // keeps these values under sync control.
 sync=new ConditionalConfigSync.ConditionalConfigSync("briderex.backpackbalance.localtest.rules"){DisplayName="Briderex Backpack Rules",CurrentVersion=Version,MinimumRequiredVersion=Version,ModRequired=true};
@@ -121,8 +121,8 @@ log.LogInfo("Shared backpack rules active: baseline="+baseline.Value+", loaded p
 // two and logs an error while the core rules stay active.
 try{Harmony p=new Harmony("briderex.backpackbalance.localtest.explorerprogression");
 try{
-p.Patch(M(typeof(Player),"GetMaxCarryWeight"),postfix:H("CarryWeight",0));
-p.Patch(M(typeof(Recipe),"GetRequiredStationLevel",typeof(int)),postfix:H("StationCap",0));
+p.Patch(M(typeof(Player),"GetMaxCarryWeight"),postfix:H("CarryWeight",Priority.Last));
+p.Patch(M(typeof(Recipe),"GetRequiredStationLevel",typeof(int)),postfix:H("StationCap",Priority.Last));
 log.LogInfo("Explorer progression active: Q1-Q7, fixed carry bonus and Workbench level capped at 5.");
 }catch{p.UnpatchSelf();throw;}}
 catch(Exception e){log.LogError("Explorer carry and station hooks inactive: "+e);}
@@ -144,7 +144,7 @@ try{Dictionary<string,PluginInfo> enabled=Chainloader.PluginInfos;ConfigFile abo
  aboConfig.TryGetEntry("Local Config","Quickdrop Backpack",out dropShortcut);aboConfig.TryGetEntry("Local Config","Outward Mode",out dropEnabled);
  MethodInfo itemTooltip=M(typeof(ItemDrop.ItemData),"GetTooltip",typeof(ItemDrop.ItemData),typeof(int),typeof(bool),typeof(float),typeof(int),typeof(bool));
  MethodInfo containerFooter=M(smoothType,"GetPressOpenText");
- tooltips.Patch(itemTooltip,postfix:H("AppendShortcutHints",0));tooltips.Patch(containerFooter,postfix:H("HideExplorerShortcutFooter",0));
+ tooltips.Patch(itemTooltip,postfix:H("AppendShortcutHints",Priority.Last));tooltips.Patch(containerFooter,postfix:H("HideExplorerShortcutFooter",Priority.Last));
  log.LogInfo("Explorer shortcut hints use the main item tooltip body.");}
 catch(Exception tooltipError){tooltips.UnpatchSelf();log.LogWarning("Explorer shortcut tooltip unavailable; native hints remain enabled: "+tooltipError.Message);}
 // The strike option is bound after sync has been built, then added to it. Toggling it clears any

@@ -65,8 +65,8 @@ internal sealed class BriderexSharedActions
   private static T Entry<T>(Type t, string n) where T : class =>
     F(t, n).GetValue(null) as T ?? throw new InvalidOperationException("Adventure setting not initialized: " + n);
   /// <summary>
-  /// In Harmony a higher priority runs earlier, so the 800 prefixes run before normal ones and the
-  /// 0 postfixes run last.
+  /// In Harmony a higher priority runs earlier, so the Priority.First prefixes run before normal
+  /// ones and the Priority.Last postfixes run last.
   /// </summary>
   private static HarmonyMethod Patch(string n, int p) =>
     new(AccessTools.Method(typeof(BriderexSharedActions), n)) { priority = p };
@@ -143,16 +143,16 @@ internal sealed class BriderexSharedActions
     active = this;
     try
     {
-      hooks.Patch(M(gui, "Show", typeof(Container), typeof(int)), postfix: Patch("ShowPostfix", 0));
-      hooks.Patch(M(gui, "OnRightClickItem", typeof(InventoryGrid), typeof(ItemDrop.ItemData), typeof(Vector2i)), prefix: Patch("TransferPrefix", 800));
+      hooks.Patch(M(gui, "Show", typeof(Container), typeof(int)), postfix: Patch("ShowPostfix", Priority.Last));
+      hooks.Patch(M(gui, "OnRightClickItem", typeof(InventoryGrid), typeof(ItemDrop.ItemData), typeof(Vector2i)), prefix: Patch("TransferPrefix", Priority.First));
       // Skips the stock automatic open while an equipped pack exists, so ShowPostfix alone
       // decides.
-      hooks.Patch(stockAutoOpen, prefix: Patch("SkipStockAutoOpen", 800));
-      hooks.Patch(drop, prefix: Patch("DropPrefix", 800));
-      hooks.Patch(M(tabs, "Update", gui, typeof(Player)), prefix: Patch("TabUpdatePrefix", 800));
-      hooks.Patch(M(tabs, "SwitchToBackpack", gui, typeof(Player)), prefix: Patch("ToPackPrefix", 800));
-      hooks.Patch(M(tabs, "SwitchToChest", gui, typeof(Player)), prefix: Patch("ToChestPrefix", 800));
-      hooks.Patch(M(gui, "Hide"), postfix: Patch("HidePostfix", 0));
+      hooks.Patch(stockAutoOpen, prefix: Patch("SkipStockAutoOpen", Priority.First));
+      hooks.Patch(drop, prefix: Patch("DropPrefix", Priority.First));
+      hooks.Patch(M(tabs, "Update", gui, typeof(Player)), prefix: Patch("TabUpdatePrefix", Priority.First));
+      hooks.Patch(M(tabs, "SwitchToBackpack", gui, typeof(Player)), prefix: Patch("ToPackPrefix", Priority.First));
+      hooks.Patch(M(tabs, "SwitchToChest", gui, typeof(Player)), prefix: Patch("ToChestPrefix", Priority.First));
+      hooks.Patch(M(gui, "Hide"), postfix: Patch("HidePostfix", Priority.Last));
     }
     catch { hooks.UnpatchSelf(); active = null; throw; }
     log.LogInfo("Smoothbrain actions linked to existing Adventure settings: inventory, crafting station, close behavior, tabs, right-click transfer, and quick-drop.");
