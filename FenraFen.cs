@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-[BepInPlugin("briderex.backpackbalance.localtest", "FenraFen and Controls", "0.3.13")]
+[BepInPlugin(Id, "FenraFen and Controls", "0.3.13")]
 [BepInDependency("_shudnal.ConditionalConfigSync", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("vapok.mods.adventurebackpacks", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("org.bepinex.plugins.backpacks", BepInDependency.DependencyFlags.HardDependency)]

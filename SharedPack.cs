@@ -97,7 +97,7 @@ public sealed class SharedPack : BaseUnityPlugin
             // before the other slot and backpack add-ons handle the equip. The postfix and
             // finalizer run at Priority.Last, so they see the final outcome.
             equipGuard.priority = Priority.First;
-            equipGuard.before = new[] { "shudnal.ExtraSlots", "shudnal.ExtraSlotsCustomSlots", "vapok.mods.adventurebackpacks", "org.bepinex.plugins.backpacks" };
+            equipGuard.before = new[] { "shudnal.ExtraSlots", "shudnal.ExtraSlotsCustomSlots", AdventureGuid, SmoothGuid };
             var finish = new HarmonyMethod(AccessTools.Method(s, "EquipFinished"));
             finish.priority = Priority.Last;
             var revert = new HarmonyMethod(AccessTools.Method(s, "EquipException"));
