@@ -130,7 +130,7 @@ catch(Exception e){log.LogError("Explorer carry and station hooks inactive: "+e)
 // movement total uses. If the label is missing, the total is switched off instead of reading a
 // wrong slot.
 try{string[] labels=(string[])F(typeof(Player),"s_equipmentModifierTooltips").GetValue(null);
-movementTooltipIndex=System.Array.IndexOf<string>(labels,"$item_movement_modifier");
+movementTooltipIndex=Array.IndexOf(labels,"$item_movement_modifier");
 if(movementTooltipIndex<0)throw new InvalidOperationException("Movement tooltip label not found.");
 nativeMovementTotal=(Func<Player,int,float>)Delegate.CreateDelegate(typeof(Func<Player,int,float>),M(typeof(Player),"GetEquipmentModifierPlusSE",typeof(int)));
 log.LogInfo("Explorer tooltip uses the native equipment and status effect movement total.");}
@@ -168,9 +168,9 @@ internal void Tick(){Player strike=pendingStrike;pendingStrike=null;
 if(strike&&strike==Player.m_localPlayer&&thorWarning!=null&&thorWarning.Value&&!strike.IsDead()&&!strike.IsTeleporting()&&!strike.InCutscene()){try{
  // Health is lowered by at most 1 and never below 1. For example, 1.4 HP becomes 1 and 0.8 HP is
  // left as it is. God mode skips the health change.
- float before=strike.GetHealth();if(before>1f&&!strike.InGodMode())strike.SetHealth(System.Math.Max(1f,before-1f));
+ float before=strike.GetHealth();if(before>1f&&!strike.InGodMode())strike.SetHealth(Math.Max(1f,before-1f));
  bool model=false;try{model=BriderexThorEffect.Play(strike.transform.position);}catch(Exception e){log.LogWarning("Thor visual unavailable: "+e.Message);}
- log.LogInfo("Thor warning strike: HP removed="+System.Math.Max(0f,before-strike.GetHealth())+", Obliterator visual="+model);
+ log.LogInfo("Thor warning strike: HP removed="+Math.Max(0f,before-strike.GetHealth())+", Obliterator visual="+model);
 }catch(Exception e){log.LogWarning("Thor strike skipped; backpack rules remain active: "+e.Message);}}
  // The weight update runs only when a setting has changed and a local player exists. The flag is
  // cleared before the call, so a failing update is not retried every tick.

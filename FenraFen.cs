@@ -63,11 +63,11 @@ public sealed class FenraFen : BaseUnityPlugin {
         var plugins = BepInEx.Bootstrap.Chainloader.PluginInfos;
         BaseUnityPlugin adventure;
         Assembly adventureAssembly, smoothbrainAssembly;
-        // A missing dictionary key or a failed cast throws, and then every feature is skipped.
+        // A missing plug-in or instance throws, and then every feature is skipped.
         try {
-            adventure = (BaseUnityPlugin)plugins["vapok.mods.adventurebackpacks"].Instance;
+            adventure = plugins["vapok.mods.adventurebackpacks"].Instance;
             adventureAssembly = adventure.GetType().Assembly;
-            smoothbrainAssembly = ((BaseUnityPlugin)plugins["org.bepinex.plugins.backpacks"].Instance).GetType().Assembly;
+            smoothbrainAssembly = plugins["org.bepinex.plugins.backpacks"].Instance.GetType().Assembly;
         } catch (Exception e) { Logger.LogWarning("Storage rules, cape bonus adjustments and shared controls are inactive: " + e); return; }
         RunFeature("Storage rules", () => rules = new BriderexBackpackRules(adventureAssembly, smoothbrainAssembly, Config, Logger));
         if (preventCapeBonuses.Value) RunFeature("Cape bonus adjustments", () => InstallCapeHooks(adventureAssembly));
