@@ -87,9 +87,9 @@ public sealed class FenraFen : BaseUnityPlugin {
         var harmony = new Harmony(Id);
         try {
             var clean = Require(Require(a, "AdventureBackpacks.Assets.Backpacks"), "UpdateStatusEffects", typeof(ItemDrop.ItemData));
-            var invert = Require(a, "AdventureBackpacks.Assets.Effects.EffectsBase");
-            var worn = Require(invert, "IsEffectActive", typeof(ItemDrop.ItemData));
-            var equipped = Require(invert, "IsEffectActive", typeof(Humanoid));
+            var effectsBase = Require(a, "AdventureBackpacks.Assets.Effects.EffectsBase");
+            var itemCheck = Require(effectsBase, "IsEffectActive", typeof(ItemDrop.ItemData));
+            var wornCheck = Require(effectsBase, "IsEffectActive", typeof(Humanoid));
             var itemEffects = new List<MethodInfo>();
             string[] names = { "FrostResistance", "TrollArmor", "FeatherFall" };
             foreach (var n in names) {
@@ -102,8 +102,8 @@ public sealed class FenraFen : BaseUnityPlugin {
                 }
             }
             harmony.Patch(clean, prefix: Hook(nameof(CleanStats)));
-            harmony.Patch(worn, postfix: Hook(nameof(FilterItemEffect)));
-            harmony.Patch(equipped, postfix: Hook(nameof(FilterWornEffect)));
+            harmony.Patch(itemCheck, postfix: Hook(nameof(FilterItemEffect)));
+            harmony.Patch(wornCheck, postfix: Hook(nameof(FilterWornEffect)));
             foreach (var m in itemEffects) harmony.Patch(m, postfix: Hook(m.GetParameters()[0].ParameterType == typeof(Humanoid) ? nameof(FilterWornEffect) : nameof(FilterItemEffect)));
         } catch {
             // Rolls back partial patching before rethrowing, so RunFeature reports the feature as
