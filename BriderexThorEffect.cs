@@ -26,10 +26,10 @@ internal static class BriderexThorEffect
     // The flash happens even when the rest returns false.
     Flash(at);
     if (lightning == null || !ZNetScene.instance) return false;
-    var pack = ZNetScene.instance.GetPrefab("incinerator");
-    if (!pack) return false;
-    var cannon = pack.GetComponent<Incinerator>(); if (!cannon) return false;
-    var original = lightning.GetValue(cannon) as GameObject; if (!original) return false;
+    var prefab = ZNetScene.instance.GetPrefab("incinerator");
+    if (!prefab) return false;
+    var incinerator = prefab.GetComponent<Incinerator>(); if (!incinerator) return false;
+    var original = lightning.GetValue(incinerator) as GameObject; if (!original) return false;
     // The host starts inactive so the copied children do not wake up or play before they are
     // stripped.
     var host = new GameObject("Briderex Local Thor Warning"); host.SetActive(false); host.transform.position = at;
