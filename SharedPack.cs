@@ -158,9 +158,9 @@ public sealed class SharedPack : BaseUnityPlugin
     {
         InventoryGui gui=InventoryGui.instance;
         if(gui==null||closeContainer==null)return;
-        bool smooth=smoothOpenContainer!=null&&smoothOpenContainer.GetValue(null)!=null;
-        bool adventure=adventureOpenFlag!=null&&(bool)adventureOpenFlag.GetValue(null);
-        if(smooth||adventure)closeContainer.Invoke(gui,null);
+        bool smoothOpen=smoothOpenContainer!=null&&smoothOpenContainer.GetValue(null)!=null;
+        bool adventureOpen=adventureOpenFlag!=null&&(bool)adventureOpenFlag.GetValue(null);
+        if(smoothOpen||adventureOpen)closeContainer.Invoke(gui,null);
     }
     /// <summary>
     /// Returning true lets the game and other prefixes handle the click. The swap runs only when
