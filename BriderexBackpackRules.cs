@@ -54,7 +54,7 @@ readonly System.Runtime.CompilerServices.ConditionalWeakTable<Inventory,object> 
  /// strike decision in WarnNesting.
  /// </summary>
  int nestStreak;float lastNestTime=float.NegativeInfinity;Player streakPlayer;
-readonly ConditionalConfigSync.ConditionalConfigSync sync;ConfigEntry<KeyboardShortcut> openShortcut,dropShortcut;ConfigEntry<bool> useSharedShortcut,dropEnabled;
+readonly ConditionalConfigSync.ConditionalConfigSync sync;ConfigEntry<KeyboardShortcut> openShortcut,dropShortcut;ConfigEntry<bool> useSharedShortcut,outwardMode;
 /// <summary>
 /// movementTooltipIndex is the slot of the movement label in the player's modifier tooltip array
 /// and is passed to nativeMovementTotal. The null delegate is the signal to leave the total out of
@@ -64,10 +64,10 @@ Func<Player,int,float> nativeMovementTotal;int movementTooltipIndex;bool tooltip
 internal BriderexBackpackRules(Assembly a,Assembly s,ConfigFile config,ManualLogSource log){
 this.log=log;baseline=config.Bind("Balance","Use Baseline Stats",true,"Explorer contents count at 50% weight, and its movement penalty improves from 8% to 2% across seven qualities. Off restores Smoothbrain's weight setting and removes the added slowdown. The Explorer's carry bonus and recipes are separate.");
 allowChest=config.Bind("Storage Rules","Allow Loaded Packs in Chests",false,"On allows loaded Adventure and Smoothbrain packs in chests. Off (default) allows only empty packs. Packing one backpack inside another is always blocked, empty or loaded.");
-Type c=a.GetType("AdventureBackpacks.API.ABAPI",true);
+Type api=a.GetType("AdventureBackpacks.API.ABAPI",true);
 isAdventureInventory=(Func<Inventory,bool>)Delegate.CreateDelegate(typeof(Func<Inventory,bool>),M(a.GetType("AdventureBackpacks.Extensions.InventoryExtensions",true),"IsBackPackInventory",typeof(Inventory)));
-isAdventure=(Func<ItemDrop.ItemData,bool>)Delegate.CreateDelegate(typeof(Func<ItemDrop.ItemData,bool>),M(c,"IsBackpack",typeof(ItemDrop.ItemData)));
-adventureBag=(Func<ItemDrop.ItemData,Inventory>)Delegate.CreateDelegate(typeof(Func<ItemDrop.ItemData,Inventory>),M(c,"GetBackpackInventory",typeof(ItemDrop.ItemData)));
+isAdventure=(Func<ItemDrop.ItemData,bool>)Delegate.CreateDelegate(typeof(Func<ItemDrop.ItemData,bool>),M(api,"IsBackpack",typeof(ItemDrop.ItemData)));
+adventureBag=(Func<ItemDrop.ItemData,Inventory>)Delegate.CreateDelegate(typeof(Func<ItemDrop.ItemData,Inventory>),M(api,"GetBackpackInventory",typeof(ItemDrop.ItemData)));
 equippedSmooth=(Func<ItemDrop.ItemData>)Delegate.CreateDelegate(typeof(Func<ItemDrop.ItemData>),M(s.GetType("Backpacks.API",true),"GetEquippedBackpack"));
 smoothType=s.GetType("Backpacks.ItemContainer",true);smoothCustom=s.GetType("Backpacks.CustomBackpack",true);
 smoothData=M(s.GetType("ItemDataManager.ItemExtensions",true),"Data",typeof(ItemDrop.ItemData));
@@ -78,7 +78,7 @@ guiContainer=F(typeof(InventoryGui),"m_currentContainer");guiContainerGrid=F(typ
 guiDragItem=F(typeof(InventoryGui),"m_dragItem");guiDragInventory=F(typeof(InventoryGui),"m_dragInventory");guiDragGo=F(typeof(InventoryGui),"m_dragGo");
 smoothOpen=F(s.GetType("Backpacks.CustomContainer",true),"OpenContainer");
 recalcWeight=M(typeof(Inventory),"UpdateTotalWeight");
-Type d=a.GetType("AdventureBackpacks.Components.BackpackComponent",true);
+Type component=a.GetType("AdventureBackpacks.Components.BackpackComponent",true);
 // self is set before patching because a patched method can run while the later hooks are still
 // being installed.
 h=new Harmony("briderex.backpackbalance.localtest.rules");self=this;
@@ -88,7 +88,7 @@ try{h.Patch(M(a.GetType("AdventureBackpacks.Assets.Backpacks",true),"CheckForInc
 h.Patch(M(smoothType,"WeightFactor"),postfix:H("Weight",Priority.Last));
 h.Patch(M(smoothType,"CanBePutInContainer"),postfix:H("SmoothChest",Priority.Last));
 h.Patch(AccessTools.Constructor(smoothType,Type.EmptyTypes),postfix:H("MarkSmooth",Priority.Last));
-h.Patch(M(d,"GetInventory"),postfix:H("MarkAdventure",Priority.Last));h.Patch(M(d,"SetInventory",typeof(Inventory)),postfix:H("TrackAdventure",Priority.Last));
+h.Patch(M(component,"GetInventory"),postfix:H("MarkAdventure",Priority.Last));h.Patch(M(component,"SetInventory",typeof(Inventory)),postfix:H("TrackAdventure",Priority.Last));
 h.Patch(M(typeof(Container),"Awake"),postfix:H("MarkWorld",Priority.Last));h.Patch(M(typeof(Container),"GetInventory"),postfix:H("MarkWorldGet",Priority.Last));
 h.Patch(M(typeof(Player),"GetEquipmentMovementModifier"),postfix:H("Movement",Priority.Last));
 h.Patch(M(typeof(Player),"AppendEquipmentModifierTooltips",typeof(ItemDrop.ItemData),typeof(System.Text.StringBuilder)),postfix:H("Tooltip",Priority.Last));
@@ -119,12 +119,12 @@ log.LogInfo("Shared backpack rules active: baseline="+baseline.Value+", loaded p
 }catch{h.UnpatchSelf();self=null;throw;}
 // Carry and station hooks use their own Harmony instance, so a failure there unpatches only those
 // two and logs an error while the core rules stay active.
-try{Harmony p=new Harmony("briderex.backpackbalance.localtest.explorerprogression");
+try{Harmony progression=new Harmony("briderex.backpackbalance.localtest.explorerprogression");
 try{
-p.Patch(M(typeof(Player),"GetMaxCarryWeight"),postfix:H("CarryWeight",Priority.Last));
-p.Patch(M(typeof(Recipe),"GetRequiredStationLevel",typeof(int)),postfix:H("StationCap",Priority.Last));
+progression.Patch(M(typeof(Player),"GetMaxCarryWeight"),postfix:H("CarryWeight",Priority.Last));
+progression.Patch(M(typeof(Recipe),"GetRequiredStationLevel",typeof(int)),postfix:H("StationCap",Priority.Last));
 log.LogInfo("Explorer progression active: Q1-Q7, fixed carry bonus and Workbench level capped at 5.");
-}catch{p.UnpatchSelf();throw;}}
+}catch{progression.UnpatchSelf();throw;}}
 catch(Exception e){log.LogError("Explorer carry and station hooks inactive: "+e);}
 // The movement label's position in the static tooltip array becomes the index that the native
 // movement total uses. If the label is missing, the total is switched off instead of reading a
@@ -138,10 +138,10 @@ catch(Exception e){nativeMovementTotal=null;log.LogWarning("Explorer tooltip wil
 Harmony tooltips=new Harmony("briderex.backpackbalance.localtest.tooltip");
 // Shortcut hints need the other backpack plugin's open key and this config's shared-controls
 // entry. If either is missing, the tooltip patches are removed and the native footer stays.
-try{Dictionary<string,PluginInfo> enabled=Chainloader.PluginInfos;ConfigFile aboConfig=enabled["vapok.mods.adventurebackpacks"].Instance.Config;
- if(!aboConfig.TryGetEntry("Local Config","Open Backpack",out openShortcut))throw new InvalidOperationException("Adventure backpack shortcut not available.");
+try{Dictionary<string,PluginInfo> plugins=Chainloader.PluginInfos;ConfigFile adventureConfig=plugins["vapok.mods.adventurebackpacks"].Instance.Config;
+ if(!adventureConfig.TryGetEntry("Local Config","Open Backpack",out openShortcut))throw new InvalidOperationException("Adventure backpack shortcut not available.");
  if(!config.TryGetEntry("Controls","Use Adventure Backpacks controls for Smoothbrain",out useSharedShortcut))throw new InvalidOperationException("Shared backpack control preference not available.");
- aboConfig.TryGetEntry("Local Config","Quickdrop Backpack",out dropShortcut);aboConfig.TryGetEntry("Local Config","Outward Mode",out dropEnabled);
+ adventureConfig.TryGetEntry("Local Config","Quickdrop Backpack",out dropShortcut);adventureConfig.TryGetEntry("Local Config","Outward Mode",out outwardMode);
  MethodInfo itemTooltip=M(typeof(ItemDrop.ItemData),"GetTooltip",typeof(ItemDrop.ItemData),typeof(int),typeof(bool),typeof(float),typeof(int),typeof(bool));
  MethodInfo containerFooter=M(smoothType,"GetPressOpenText");
  tooltips.Patch(itemTooltip,postfix:H("AppendShortcutHints",Priority.Last));tooltips.Patch(containerFooter,postfix:H("HideExplorerShortcutFooter",Priority.Last));
@@ -169,8 +169,8 @@ if(strike&&strike==Player.m_localPlayer&&thorWarning!=null&&thorWarning.Value&&!
  // Health is lowered by at most 1 and never below 1. For example, 1.4 HP becomes 1 and 0.8 HP is
  // left as it is. God mode skips the health change.
  float before=strike.GetHealth();if(before>1f&&!strike.InGodMode())strike.SetHealth(Math.Max(1f,before-1f));
- bool model=false;try{model=BriderexThorEffect.Play(strike.transform.position);}catch(Exception e){log.LogWarning("Thor visual unavailable: "+e.Message);}
- log.LogInfo("Thor warning strike: HP removed="+Math.Max(0f,before-strike.GetHealth())+", Obliterator visual="+model);
+ bool visual=false;try{visual=BriderexThorEffect.Play(strike.transform.position);}catch(Exception e){log.LogWarning("Thor visual unavailable: "+e.Message);}
+ log.LogInfo("Thor warning strike: HP removed="+Math.Max(0f,before-strike.GetHealth())+", Obliterator visual="+visual);
 }catch(Exception e){log.LogWarning("Thor strike skipped; backpack rules remain active: "+e.Message);}}
  // The weight update runs only when a setting has changed and a local player exists. The flag is
  // cleared before the call, so a failing update is not retried every tick.
@@ -194,13 +194,13 @@ static float Penalty(ItemDrop.ItemData item){return (9-Tier(item))/100f;}static 
 /// Smooth-family equipped pack is an Explorer that is equipped.
 /// </summary>
 static void Movement(Player __instance,ref float __result){BriderexBackpackRules f=self;if(f==null||!f.baseline.Value||__instance!=Player.m_localPlayer)return;
-ItemDrop.ItemData b=f.equippedSmooth();if(Explorer(b)&&__instance.IsItemEquiped(b))__result-=Penalty(b);}
+ItemDrop.ItemData pack=f.equippedSmooth();if(Explorer(pack)&&__instance.IsItemEquiped(pack))__result-=Penalty(pack);}
 /// <summary>
 /// The carry bonus ignores the baseline setting. For example, a tier 3 Explorer adds
 /// ExplorerCarry[2], which is 75.
 /// </summary>
 static void CarryWeight(Player __instance,ref float __result){BriderexBackpackRules f=self;if(f==null||__instance!=Player.m_localPlayer)return;
-ItemDrop.ItemData b=f.equippedSmooth();if(Explorer(b)&&__instance.IsItemEquiped(b))__result+=ExplorerCarry[Tier(b)-1];}
+ItemDrop.ItemData pack=f.equippedSmooth();if(Explorer(pack)&&__instance.IsItemEquiped(pack))__result+=ExplorerCarry[Tier(pack)-1];}
 /// <summary>
 /// Any Explorer recipe that needs a station level above 5 is lowered to 5. Lower requirements are
 /// left as they are.
@@ -214,14 +214,14 @@ bool ShowSharedShortcutHints(){return openShortcut!=null&&useSharedShortcut!=nul
 static void HideExplorerShortcutFooter(object __instance,ref string __result){BriderexBackpackRules f=self;if(f==null||!f.ShowSharedShortcutHints())return;
 try{if(Explorer(f.smoothOwner.Invoke(__instance,null) as ItemDrop.ItemData))__result=null;}catch(Exception e){f.Warn(e);}}
 static void AppendShortcutHints(ItemDrop.ItemData __0,ref string __result){BriderexBackpackRules f=self;if(f==null||!f.ShowSharedShortcutHints()||!Explorer(__0))return;
-try{System.Text.StringBuilder h=new System.Text.StringBuilder();KeyboardShortcut opening=f.openShortcut.Value;
+try{System.Text.StringBuilder hints=new System.Text.StringBuilder();KeyboardShortcut opening=f.openShortcut.Value;
 // A shortcut with no main key adds no line. The quick-drop line is also added only when that mode
 // entry exists and is on.
-if(opening.MainKey!=KeyCode.None)h.Append("\n[<color=yellow><b>").Append(opening).Append("</b></color>] $vapok_mod_open_backpack");
-if(f.dropEnabled!=null&&f.dropEnabled.Value&&f.dropShortcut!=null){KeyboardShortcut drop=f.dropShortcut.Value;if(drop.MainKey!=KeyCode.None)h.Append("\n[<color=yellow><b>").Append(drop).Append("</b></color>] $vapok_mod_quickdrop_backpack");}
+if(opening.MainKey!=KeyCode.None)hints.Append("\n[<color=yellow><b>").Append(opening).Append("</b></color>] $vapok_mod_open_backpack");
+if(f.outwardMode!=null&&f.outwardMode.Value&&f.dropShortcut!=null){KeyboardShortcut drop=f.dropShortcut.Value;if(drop.MainKey!=KeyCode.None)hints.Append("\n[<color=yellow><b>").Append(drop).Append("</b></color>] $vapok_mod_quickdrop_backpack");}
 // If neither shortcut adds a line, the tooltip is left untouched. Otherwise the text is localized
 // when a Localization instance exists, so the tokens are resolved.
-if(h.Length==0)return;Localization l=Localization.instance;__result+=l==null?h.ToString():l.Localize(h.ToString());}
+if(hints.Length==0)return;Localization l=Localization.instance;__result+=l==null?hints.ToString():l.Localize(hints.ToString());}
 catch(Exception e){f.Warn(e);}}
 /// <summary>
 /// Adds an Explorer effect block to the modifier tooltip. The carry line always appears, and the
@@ -361,11 +361,11 @@ static bool GuardGridDrop(InventoryGrid __instance,Inventory __0,ItemDrop.ItemDa
  BriderexBackpackRules f=self;if(f==null||!__instance||__1==null||loading!=0)return true;
  try{Inventory source=__instance.GetInventory();
  bool startsInPanel=!object.ReferenceEquals(source,__0)&&f.IsBagGrid(InventoryGui.instance,__instance)&&f.IsPack(__1);
- bool swO=false;
+ bool swapsPack=false;
  // A swap only occurs when the whole stack moves, so partial stacks skip the occupant check.
  if(!startsInPanel&&source!=null&&__2==__1.m_stack&&f.IsBagDestination(__0)&&!object.ReferenceEquals(source,__0)){
-  ItemDrop.ItemData occupant=source.GetItemAt(__3.x,__3.y);swO=f.IsPack(occupant);}
- if(startsInPanel||swO){f.WarnNesting(true);__result=false;return false;}}
+  ItemDrop.ItemData occupant=source.GetItemAt(__3.x,__3.y);swapsPack=f.IsPack(occupant);}
+ if(startsInPanel||swapsPack){f.WarnNesting(true);__result=false;return false;}}
  catch(Exception e){f.Warn(e);}return true;}
 /// <summary>
 /// The chest message uses the manual-move guard but not the streak, so it never adds to the strike
@@ -386,15 +386,15 @@ if(pack==null)return null;Type t=pack.GetType();return t==smoothType||t==smoothC
  /// Items are always allowed while inventories are loading, so saved contents are never rejected.
  /// </summary>
  bool Permit(Inventory dest,ItemDrop.ItemData item){if(loading!=0||dest==null||item==null||item.m_shared==null)return true;object tag;
-bool sourceIsPack=IsBagDestination(dest);
+bool destIsBag=IsBagDestination(dest);
 // Non-bag destinations are allowed unless they are marked chests and loaded packs are not allowed
 // there.
-if(!sourceIsPack&&(allowChest.Value||!chests.TryGetValue(dest,out tag)))return true;
+if(!destIsBag&&(allowChest.Value||!chests.TryGetValue(dest,out tag)))return true;
  // Any pack going into a bag is rejected with a nesting warning. A loaded Adventure pack headed
  // for a chest gets the chest message instead.
- try{Inventory bag;if(isAdventure(item)){if(sourceIsPack){WarnNesting();return false;}
+ try{Inventory bag;if(isAdventure(item)){if(destIsBag){WarnNesting();return false;}
   bag=adventureBag(item);if(bag!=null&&bag.GetAllItems().Count!=0)WarnAdventureChest();
- }else{object pack=Smooth(item);if(pack==null)return true;if(sourceIsPack){WarnNesting();return false;}bag=smoothInventory.GetValue(pack) as Inventory;}
+ }else{object pack=Smooth(item);if(pack==null)return true;if(destIsBag){WarnNesting();return false;}bag=smoothInventory.GetValue(pack) as Inventory;}
  // A pack goes into a chest only if it has a bag and that bag is empty. A failure blocks the item.
  return bag!=null&&bag.GetAllItems().Count==0;}catch(Exception e){Warn(e);return false;}}
  /// <summary>
